@@ -110,7 +110,7 @@ namespace CPR
                     var realPed = new Ped(ped.Item1);
                     // The death time is stamped only once, the first time the ped is seen dead
                     // while no CPR is running.
-                    if (ped.Item2 == -1 && realPed.IsDead) _trackedPeds[i] = new Tuple<int, int>(ped.Item1, _seconds);
+                    if (ped.Item2 == -1 && realPed.IsDead) _trackedPeds[i] = ped = new Tuple<int, int>(ped.Item1, _seconds);
                     if (!realPed.Exists() || !realPed.IsDead || !Game.Player.Character.IsInRangeOf(realPed.Position, 2.0f) ||
                         _performingCpr || !realPed.IsHuman)
                         continue;
@@ -236,7 +236,7 @@ namespace CPR
             {
                 // fixed pins the byte array while the native side reads it. Any non-ASCII
                 // characters become '?'.
-                fixed (byte* bytePtr = Encoding.ASCII.GetBytes(text)) PatternScanner.ShowTimedCustomHelpText((sbyte*)bytePtr, 100);
+                fixed (byte* bytePtr = Encoding.ASCII.GetBytes(text + "\0")) PatternScanner.ShowTimedCustomHelpText((sbyte*)bytePtr, 100);
             }
             PatternScanner.DrawCustomHelpText();
         }
