@@ -68,8 +68,9 @@ namespace ScriptHost
                     Key(w[1], false);
                     break;
                 case "wait":
+                    var ms = int.Parse(w[1]);
                     var clock = Stopwatch.StartNew();
-                    for (var t = 0; Game.RealTime ? clock.ElapsedMilliseconds < int.Parse(w[1]) : t < int.Parse(w[1]); t += Frame) RunFrame();
+                    for (var t = 0; Game.RealTime ? clock.ElapsedMilliseconds < ms : t < ms; t += Frame) RunFrame();
                     break;
                 default: Game.Say("unknown line: " + line); break;
             }
