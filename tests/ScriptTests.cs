@@ -111,7 +111,7 @@ namespace ScriptTests
         {
             var output = RunStarted();
             Assert.Contains(Scripts.Lines("ped 1 no collision with ped 2", "ped 2 no collision with ped 1", "ped 2 resurrected", "ped 2 health 200",
-                "ped 1 tasks cleared", "ped 2 tasks cleared", "ped 2 moved to -0.1, 1.0, -1.0", "ped 2 frozen",
+                "ped 1 tasks cleared", "ped 2 tasks cleared", "ped 2 moved to 0.0, 1.0, -1.0", "ped 2 frozen",
                 "ped 1 plays mini@cpr@char_a@cpr_def cpr_intro, mini@cpr@char_a@cpr_def cpr_pumpchest_idle",
                 "ped 2 plays mini@cpr@char_b@cpr_def cpr_intro, mini@cpr@char_b@cpr_def cpr_pumpchest_idle"), output);
             Assert.Contains("controls disabled but 1, 2", output);

@@ -137,13 +137,13 @@ namespace CPR
             }
             else
             {
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_a@cpr_str")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_a@cpr_str");
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_a@cpr_str")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_a@cpr_str");
 
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_b@cpr_str")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_b@cpr_str");
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_b@cpr_str")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_b@cpr_str");
 
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_a@cpr_def")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_a@cpr_def");
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_a@cpr_def")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_a@cpr_def");
 
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_b@cpr_def")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_b@cpr_def");
+                if (!Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED, "mini@cpr@char_b@cpr_def")) Function.Call(Hash.REQUEST_ANIM_DICT, "mini@cpr@char_b@cpr_def");
 
                 // Disabling controls lasts a single frame, so it is repeated on every tick while
                 // CPR runs.
@@ -265,7 +265,7 @@ namespace CPR
             // animation tasks.
             Function.Call(Hash.RESURRECT_PED, victim.Handle);
             victim.Health = 200;
-            var vectorsSecond = new Vector3((float)Math.Cos((target.Heading * (Math.PI / 180)) + 70), (float)Math.Sin((target.Heading * (Math.PI / 180)) + 70), 0f);
+            var vectorsSecond = new Vector3((float)Math.Cos((target.Heading + 70) * (Math.PI / 180)), (float)Math.Sin((target.Heading + 70) * (Math.PI / 180)), 0f);
             target.Task.ClearAll();
             // Clearing immediately stops the ragdoll so the new position and heading take effect
             // at once.
