@@ -155,7 +155,7 @@ namespace CPR
                     // The time left is 60 minus the seconds since CPR began. The percentage is
                     // 1/_chance rounded, and anything at or below 1% (a divisor of 67 or more) is
                     // shown as "very slim".
-                    ShowHelptip(string.Concat("You have got ", (60 - (_seconds - _cprStart)), " seconds to try to revive the person before they die. Your chances of revival are ", Convert.ToInt32((1.0f / _chance) * 100) <= 1 ? "very slim" : ((object) Convert.ToInt32((1.0f / _chance) * 100)) + "%", ".~n~Press ~INPUT_JUMP~ to CPR the person.~n~Press ~INPUT_FRONTEND_CANCEL~ to leave."));
+                    ShowHelptip(string.Concat("You have got ", (60 - (_seconds - _cprStart)), " seconds to try to revive the person before they die. Your chances of revival are ", Convert.ToInt32((1.0f / _chance) * 100) <= 1 ? "very slim" : Convert.ToInt32((1.0f / _chance) * 100) + "%", ".~n~Press ~INPUT_JUMP~ to CPR the person.~n~Press ~INPUT_FRONTEND_CANCEL~ to leave."));
                     PatternScanner.DrawCustomHelpText();
                 }
                 // Leaving before an outcome kills the victim for good, restores collision and
@@ -251,7 +251,6 @@ namespace CPR
 
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
-            var player = Game.Player.Character;
         }
 
         private void EngageCPR(Ped target, Ped victim)
