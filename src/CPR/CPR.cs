@@ -253,29 +253,29 @@ namespace CPR
         {
         }
 
-        private void EngageCPR(Ped target, Ped victim)
+        private void EngageCPR(Ped medic, Ped victim)
         {
             _victim = victim;
             // Collision between player and victim is turned off during CPR so the two bodies can
             // overlap for the animation. Every exit path turns it back on.
-            Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, target, victim, false);
-            Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, victim, target, false);
+            Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, medic, victim, false);
+            Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, victim, medic, false);
             // The ped must be resurrected and at full health before it can be posed and given
             // animation tasks.
             Function.Call(Hash.RESURRECT_PED, victim.Handle);
             victim.Health = 200;
-            var vectorsSecond = new Vector3((float)Math.Cos((target.Heading + 70) * (Math.PI / 180)), (float)Math.Sin((target.Heading + 70) * (Math.PI / 180)), 0f);
-            target.Task.ClearAll();
+            var offsetDirection = new Vector3((float)Math.Cos((medic.Heading + 70) * (Math.PI / 180)), (float)Math.Sin((medic.Heading + 70) * (Math.PI / 180)), 0f);
+            medic.Task.ClearAll();
             // Clearing immediately stops the ragdoll so the new position and heading take effect
             // at once.
             victim.Task.ClearAllImmediately();
             // The victim is placed 1.1 in front of the player and one unit lower, at ground level.
-            victim.Position = target.Position + (target.ForwardVector * 1.1f) + (vectorsSecond * -0.1f) - new Vector3(0, 0, 1);
-            victim.Heading = target.Heading + 75;
+            victim.Position = medic.Position + (medic.ForwardVector * 1.1f) + (offsetDirection * -0.1f) - new Vector3(0, 0, 1);
+            victim.Heading = medic.Heading + 75;
             // Freezing holds the victim in the spot lined up with the player's animation. Every
             // exit path unfreezes it.
             victim.FreezePosition = true;
-            target.Task.PerformSequence(_introAndIdleMedic);
+            medic.Task.PerformSequence(_introAndIdleMedic);
             victim.Task.PerformSequence(_introAndIdleVictim);
         }
     }
