@@ -33,8 +33,8 @@ public class CPR : Script
 
         // Probe point sits 2 units ahead of the player along their facing; any ped within 8 units
         // of that point counts, so a body up to about 10 units away can qualify.
-        Ped playerped = World.GetClosestPed(localped.Position + localped.ForwardVector * 2, 8f);
-        if (playerped != null && playerped.IsDead && localped.IsOnFoot)
+        Ped closestped = World.GetClosestPed(localped.Position + localped.ForwardVector * 2, 8f);
+        if (closestped != null && closestped.IsDead && localped.IsOnFoot)
         {
             Function.Call(Hash._SET_TEXT_COMPONENT_FORMAT, "STRING");
             Function.Call(Hash._ADD_TEXT_COMPONENT_STRING, "Press ~r~" + CPRKey + " ~w~to revive this person");
@@ -50,15 +50,15 @@ public class CPR : Script
                 Script.Wait(4000);
                 // Resurrect first, then revive from injured; the ped is brought back and then
                 // stood up.
-                Function.Call(Hash.RESURRECT_PED, playerped);
-                Function.Call(Hash.REVIVE_INJURED_PED, playerped);
-                playerped.HasCollision = true;
-                Function.Call(Hash.SET_ENTITY_COLLISION, playerped, true, true);
+                Function.Call(Hash.RESURRECT_PED, closestped);
+                Function.Call(Hash.REVIVE_INJURED_PED, closestped);
+                closestped.HasCollision = true;
+                Function.Call(Hash.SET_ENTITY_COLLISION, closestped, true, true);
                 // Clearing tasks immediately cuts off the CPR animation on the player and any
                 // leftover state on the revived ped.
                 Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, localped);
-                Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, playerped);
-                Function.Call(Hash._PLAY_AMBIENT_SPEECH1, playerped, "GENERIC_THANKS", "SPEECH_PARAMS_FORCE", 1);
+                Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, closestped);
+                Function.Call(Hash._PLAY_AMBIENT_SPEECH1, closestped, "GENERIC_THANKS", "SPEECH_PARAMS_FORCE", 1);
             }
         }
     }
@@ -73,18 +73,18 @@ public class CPR : Script
         Ped localped;
         localped = Game.Player.Character;
 
-        Ped playerped = World.GetClosestPed(localped.Position + localped.ForwardVector * 2, 8f);
-        if (e.KeyCode == CPRKey && playerped != null && playerped.IsDead && localped.IsOnFoot )
+        Ped closestped = World.GetClosestPed(localped.Position + localped.ForwardVector * 2, 8f);
+        if (e.KeyCode == CPRKey && closestped != null && closestped.IsDead && localped.IsOnFoot )
         {
             localped.Task.PlayAnimation("missheistfbi3b_ig8_2", "cpr_loop_paramedic");
             Script.Wait(4000);
-            Function.Call(Hash.RESURRECT_PED, playerped);
-            Function.Call(Hash.REVIVE_INJURED_PED, playerped);
-            playerped.HasCollision = true;
-            Function.Call(Hash.SET_ENTITY_COLLISION, playerped, true, true);
+            Function.Call(Hash.RESURRECT_PED, closestped);
+            Function.Call(Hash.REVIVE_INJURED_PED, closestped);
+            closestped.HasCollision = true;
+            Function.Call(Hash.SET_ENTITY_COLLISION, closestped, true, true);
             Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, localped);
-            Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, playerped);
-            Function.Call(Hash._PLAY_AMBIENT_SPEECH1, playerped, "GENERIC_THANKS", "SPEECH_PARAMS_FORCE", 1);
+            Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, closestped);
+            Function.Call(Hash._PLAY_AMBIENT_SPEECH1, closestped, "GENERIC_THANKS", "SPEECH_PARAMS_FORCE", 1);
         }
     }
 }
